@@ -24,7 +24,7 @@ namespace Strafchat
         private readonly Dictionary<ulong, Queue<(string language, int points)>> players =
             new Dictionary<ulong, Queue<(string, int)>>();
 
-        internal void Observe(ulong player, string language, int points)
+        internal void Observe(ulong player, string language, int points = Heard)
         {
             // A null language neither adds a clue nor evicts an older one.
             if (language == null) return;

@@ -623,6 +623,7 @@ internal sealed class LocalModel:IDisposable {
 					}
 				}
 			}
+			output.Dispose(); // closed, so that Verified can open the file
 			if (!Verified(partial,hash,token)) {
 				throw new InvalidDataException("Downloaded file failed SHA-256 verification");
 			}
