@@ -164,10 +164,12 @@ public sealed class World
         for (int at = 0; at < pcm.Length; at += size) yield return pcm[at..Math.Min(pcm.Length, at + size)];
     }
 
-    /// <summary>The game quits: Application.quitting, then the plugin's object is destroyed.</summary>
+    /// <summary>The game quits: Application.quitting, then the plugin's object and then the rest are destroyed.</summary>
     public void Quit()
     {
         Application.Quit();
         UnityEngine.Object.Destroy(Plugin.gameObject);
+        foreach (GameObject item in Resources.FindObjectsOfTypeAll<GameObject>())
+            if (item != null && item.transform.parent == null) UnityEngine.Object.Destroy(item);
     }
 }
