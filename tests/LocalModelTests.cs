@@ -132,6 +132,62 @@ public class LocalModelTests : IDisposable
 		Assert.Empty(Directory.GetFileSystemEntries(temp));
 	}
 
+	// A body without a length header.
+	sealed class Unsized(byte[] data) : HttpContent
+	{
+		protected override Task SerializeToStreamAsync(Stream stream, TransportContext context) => stream.WriteAsync(data, 0, data.Length);
+		protected override Task<Stream> CreateContentReadStreamAsync() => Task.FromResult<Stream>(new MemoryStream(data));
+		protected override bool TryComputeLength(out long length) { length = 0; return false; }
+	}
+
+	sealed class Answer(Func<HttpResponseMessage> reply) : HttpMessageHandler
+	{
+		protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token) => Task.FromResult(reply());
+	}
+
+	[Fact]
+	public async Task Download_without_a_length_uses_the_expected_size_else_reports_only_100()
+	{
+		var data = new byte[300_000];
+		using var client = new HttpClient(new Answer(() => new HttpResponseMessage(HttpStatusCode.OK) { Content = new Unsized(data) }));
+		var progress = new List<int>();
+		await LocalModel.Download(client, "http://127.0.0.1:1/a", Path.Combine(temp, "a"), Hash(data), default, data.Length, progress.Add);
+		Assert.True(progress.Count > 2);
+		progress.Clear();
+		await LocalModel.Download(client, "http://127.0.0.1:1/b", Path.Combine(temp, "b"), Hash(data), default, 0, progress.Add);
+		Assert.Equal(new[] { 100 }, progress);
+	}
+
+	[Fact]
+	public async Task Download_keeps_a_verified_file_replaces_a_broken_one_and_fails_on_an_HTTP_error()
+	{
+		var data = new byte[] { 1, 2, 3 };
+		using var client = new HttpClient(new Serve(data));
+		var file = Path.Combine(temp, "model.gguf");
+		File.WriteAllBytes(file, data);
+		var old = new DateTime(2000, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+		File.SetLastWriteTimeUtc(file, old);
+		await LocalModel.Download(client, "http://127.0.0.1:1/model.gguf", file, Hash(data), default);
+		Assert.Equal(old, File.GetLastWriteTimeUtc(file));
+
+		File.WriteAllBytes(file, new byte[] { 9 });
+		await LocalModel.Download(client, "http://127.0.0.1:1/model.gguf", file, Hash(data), default);
+		Assert.Equal(data, File.ReadAllBytes(file));
+		Assert.Single(Directory.GetFileSystemEntries(temp));
+
+		using var failing = new HttpClient(new Answer(() => new HttpResponseMessage(HttpStatusCode.NotFound)));
+		await Assert.ThrowsAsync<HttpRequestException>(() =>
+			LocalModel.Download(failing, "http://127.0.0.1:1/other.gguf", Path.Combine(temp, "other.gguf"), Hash(data), default));
+		Assert.Single(Directory.GetFileSystemEntries(temp));
+	}
+
+	[Theory]
+	[InlineData(4, 2)]
+	[InlineData(12, 3)]
+	[InlineData(64, 4)]
+	public void CpuThreads_takes_a_quarter_of_the_cores_between_2_and_4(int processors, int threads) =>
+		Assert.Equal(threads, LocalModel.CpuThreads(processors));
+
 	[Fact]
 	public void Intact_checks_every_manifest_file_and_size()
 	{

@@ -19,7 +19,7 @@ public class TranslatorTests
 	sealed class FakeServer : HttpMessageHandler
 	{
 		internal readonly List<(string Method, string Path, string Body)> Requests = new();
-		internal string Answer = "réponse";
+		internal string Answer = "réponse", Finish = "stop";
 		internal HttpStatusCode PostStatus = HttpStatusCode.OK, HealthStatus = HttpStatusCode.OK;
 		internal TaskCompletionSource Gate;
 
@@ -39,7 +39,7 @@ public class TranslatorTests
 			if (Gate != null) await Gate.Task;
 			if (PostStatus != HttpStatusCode.OK) return new HttpResponseMessage(PostStatus);
 			var reply = new JObject { ["choices"] = new JArray(new JObject {
-				["finish_reason"] = "stop", ["message"] = new JObject { ["role"] = "assistant", ["content"] = Answer } }) };
+				["finish_reason"] = Finish, ["message"] = new JObject { ["role"] = "assistant", ["content"] = Answer } }) };
 			return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(reply.ToString(), Encoding.UTF8, "application/json") };
 		}
 	}
@@ -114,6 +114,116 @@ public class TranslatorTests
 			while (translator.LastError != null && clock.ElapsedMilliseconds < 10000) await Task.Delay(10);
 			Assert.Null(translator.LastError);
 			Assert.True(server.HealthChecks(HttpStatusCode.OK) >= 1);
+		}
+		finally { Translator.ErrorCheckMs = saved; }
+	}
+
+	[Fact]
+	public async Task Lines_with_earlier_chat_short_incoming_lines_and_rejected_replies_are_not_cached()
+	{
+		var server = new FakeServer { Answer = "où as-tu trouvé cette épée" };
+		using var translator = Make(server);
+		for (int i = 0; i < 2; i++)
+		{
+			Assert.NotNull(await translator.Translate(Line, "en", "fr", recent: ["gg"]));
+			Assert.NotNull(await translator.Translate("hum", null, "fr", incoming: true));
+		}
+		server.Answer = Line;
+		Assert.Null(await translator.Translate(Line, "en", "fr"));
+		int posts = server.Posts;
+		Assert.Null(await translator.Translate(Line, "en", "fr"));
+		Assert.True(server.Posts > posts);
+		Assert.Equal(0, translator.CachedCount);
+		Assert.Equal(4, server.Requests.Count(r => r.Body.Contains("gg") || r.Body.Contains("hum")));
+	}
+
+	[Fact]
+	public async Task The_cache_holds_500_lines_and_drops_the_oldest()
+	{
+		var server = new FakeServer();
+		using var translator = Make(server);
+		var lines = Enumerable.Range(0, 501).Select(i => "where did bo" + (char)('a' + i / 26) + "u" + (char)('a' + i % 26) + " go").ToList();
+		foreach (var line in lines) Assert.Equal("réponse", await translator.Translate(line, "en", "fr"));
+		Assert.Equal(500, translator.CachedCount);
+		await translator.Translate(lines[1], "en", "fr");
+		Assert.Equal(501, server.Posts);
+		await translator.Translate(lines[0], "en", "fr");
+		Assert.Equal(502, server.Posts);
+	}
+
+	[Fact]
+	public async Task A_cut_off_reply_gives_null_without_a_pause()
+	{
+		var server = new FakeServer { Finish = "length" };
+		using var translator = Make(server);
+		Assert.Null(await translator.Translate(Line, "en", "fr"));
+		Assert.Null(translator.LastError);
+		server.Finish = "stop";
+		Assert.Equal("réponse", await translator.Translate(Line, "en", "fr"));
+	}
+
+	[Fact]
+	public async Task A_line_gets_null_at_once_past_12_requests_without_a_server_or_after_Dispose()
+	{
+		var server = new FakeServer { Gate = new TaskCompletionSource() };
+		var translator = Make(server);
+		var running = Enumerable.Range(0, 12).Select(i => translator.Translate(Line + " " + (char)('a' + i), "en", "fr")).ToList();
+		var refused = translator.Translate("is anyone ready to start the match", "en", "fr");
+		Assert.True(refused.IsCompleted);
+		Assert.Null(await refused);
+		server.Gate.SetResult();
+		await Task.WhenAll(running);
+		Assert.Equal(12, server.Posts);
+
+		translator.Dispose();
+		Assert.Null(await translator.Translate("is anyone ready to start the match", "en", "fr"));
+		using var serverless = new Translator(() => null, ModelChoice.Available[0], "key", _ => { }, transport: server);
+		Assert.Null(await serverless.Translate("is anyone ready to start the match", "en", "fr"));
+		Assert.Equal(12, server.Posts);
+	}
+
+	[Fact]
+	public async Task A_chat_line_gives_up_after_its_wait_while_an_incoming_line_waits_on()
+	{
+		var server = new FakeServer { Gate = new TaskCompletionSource() };
+		using var translator = Make(server);
+		var first = translator.Translate(Line, "en", "fr");
+		while (server.Posts == 0) await Task.Delay(5);
+		Assert.Null(await translator.Translate("is anyone ready to start the match", "en", "fr", waitMs: 50));
+		var incoming = translator.Translate("who wants to play another round", "en", "fr", incoming: true, waitMs: 50);
+		await Task.Delay(200);
+		Assert.False(incoming.IsCompleted);
+		server.Gate.SetResult();
+		Assert.Equal("réponse", await incoming);
+		Assert.Equal(2, server.Posts);
+	}
+
+	[Fact]
+	public async Task The_watcher_takes_401_or_a_changed_server_as_recovery()
+	{
+		int saved = Translator.ErrorCheckMs;
+		Translator.ErrorCheckMs = 20;
+		try
+		{
+			var server = new FakeServer { PostStatus = HttpStatusCode.InternalServerError, HealthStatus = HttpStatusCode.Unauthorized };
+			var clock = Stopwatch.StartNew();
+			using (var translator = Make(server))
+			{
+				await translator.Translate(Line, "en", "fr");
+				while (translator.LastError != null && clock.ElapsedMilliseconds < 5000) await Task.Delay(10);
+				Assert.Null(translator.LastError);
+			}
+
+			server = new FakeServer { PostStatus = HttpStatusCode.InternalServerError, HealthStatus = HttpStatusCode.ServiceUnavailable };
+			var current = new Uri(Endpoint.OriginalString);
+			using var moved = new Translator(() => current, ModelChoice.Available[0], "key", _ => { }, transport: server);
+			await moved.Translate(Line, "en", "fr");
+			while (server.HealthChecks(HttpStatusCode.ServiceUnavailable) == 0 && clock.ElapsedMilliseconds < 5000) await Task.Delay(10);
+			Assert.NotNull(moved.LastError);
+			// Health still fails: only the new address clears the error.
+			current = new Uri(Endpoint.OriginalString);
+			while (moved.LastError != null && clock.ElapsedMilliseconds < 10000) await Task.Delay(10);
+			Assert.Null(moved.LastError);
 		}
 		finally { Translator.ErrorCheckMs = saved; }
 	}

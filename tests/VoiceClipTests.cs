@@ -115,6 +115,11 @@ public class VoiceClipTests
 	[InlineData("hello there", "hello there", null)]
 	[InlineData("-\nen", null, null)]
 	[InlineData("Sorry, I cannot transcribe this audio.\nen", null, null)]
+	// A refusal needs words from both lists.
+	[InlineData("please help me\nen", "please help me", "en")]
+	[InlineData("谢谢大家。zh", "谢谢大家。", "zh")]
+	[InlineData("hello there en", "hello there en", null)]
+	[InlineData("line one\nline two\nEN", "line one line two", "en")]
 	public void Transcript_splits_the_words_from_the_language(string reply, string text, string language)
 	{
 		Assert.Equal(text, VoiceClip.Transcript(reply, out var heard));
