@@ -13,6 +13,7 @@ using Steamworks;
 using Strafchat;
 using TMPro;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 
 namespace Example;
 
@@ -42,6 +43,7 @@ public sealed class World
         Lobby = SteamWorld.CreateLobby(title);
 
         Plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+        SceneManager.LoadScene("Lobby");
 
         canvas = new GameObject("Canvas", typeof(RectTransform), typeof(Canvas)).transform;
         ((RectTransform)canvas).sizeDelta = new Vector2(Screen.width, Screen.height);

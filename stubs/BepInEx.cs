@@ -192,12 +192,6 @@ namespace BepInEx.Configuration
         /// <summary>The value as the file writes it.</summary>
         public string GetSerializedValue() => ConfigFile.Write(BoxedValue);
 
-        /// <summary>Sets the value from the file's form. Text that does not parse leaves it as it is.</summary>
-        public void SetSerializedValue(string text)
-        {
-            if (ConfigFile.TryRead(text, SettingType, out object value)) BoxedValue = value;
-        }
-
         /// <summary>Stores a value, clamped, without any event. True when the value changed.</summary>
         internal abstract bool Store(object value);
     }

@@ -159,16 +159,6 @@ namespace Steamworks
             return user;
         }
 
-        /// <summary>The member leaves with its member data; an owner who leaves hands the lobby to the next member.</summary>
-        public static void Leave(CSteamID lobby, CSteamID member)
-        {
-            Lobby room = Find(lobby);
-            if (room == null || !room.Members.Remove(member)) return;
-            foreach (var key in new List<(CSteamID, string)>(room.MemberData.Keys))
-                if (key.Item1 == member) room.MemberData.Remove(key);
-            if (room.Owner == member) room.Owner = room.Members.Count > 0 ? room.Members[0] : default;
-        }
-
         /// <summary>Sets a member's data; nothing for someone not in the lobby.</summary>
         public static void SetMemberData(CSteamID lobby, CSteamID member, string key, string value)
         {

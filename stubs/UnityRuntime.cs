@@ -63,7 +63,6 @@ namespace UnityEngine
         }
 
         public static bool HasKey(string key) => Values().ContainsKey(key);
-        public static int GetInt(string key, int defaultValue = 0) => Values().TryGetValue(key, out int value) ? value : defaultValue;
         public static void SetInt(string key, int value) => Values()[key] = value;
         public static void DeleteKey(string key) => Values().Remove(key);
 
@@ -97,13 +96,11 @@ namespace UnityEngine
 
     public static class Input
     {
-        static readonly HashSet<KeyCode> pressed = new HashSet<KeyCode>(), held = new HashSet<KeyCode>();
+        static readonly HashSet<KeyCode> pressed = new HashSet<KeyCode>();
 
         public static bool GetKeyDown(KeyCode key) => pressed.Contains(key);
-        public static bool GetKey(KeyCode key) => pressed.Contains(key) || held.Contains(key);
+        public static bool GetKey(KeyCode key) => pressed.Contains(key);
         public static void Press(KeyCode key) => pressed.Add(key); // host side: down and held for the next frame step
-        public static void Hold(KeyCode key) => held.Add(key); // host side: held across frames
-        public static void Release(KeyCode key) => held.Remove(key); // host side
         internal static void EndFrame() => pressed.Clear();
     }
 
