@@ -77,7 +77,7 @@ static class Program
             case ":explore": world.Steam.isInExplorationMap = first == "on"; break;
             case ":key": world.Press(Enum.Parse<KeyCode>(first)); break;
             case ":wait": world.Run(float.Parse(first, System.Globalization.CultureInfo.InvariantCulture)); break;
-            case ":menu": if (world.Menu == null) world.Pause.Menu(); world.Frame(); break;
+            case ":menu": if (world.Menu == null) world.Press(KeyCode.Escape); else world.Frame(); break;
             case ":click":
                 ButtonDummy button = Row(first).GetComponent<ButtonDummy>();
                 if (button != null && button.button.interactable) button.button.onClick.Invoke();
