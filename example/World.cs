@@ -122,8 +122,7 @@ public sealed class World
     public string[] Rows() => UnityEngine.Object.FindObjectsOfType<BasicChatMessage>()
         .Select(row => row.GetComponent<TextMeshProUGUI>().text).ToArray();
 
-    public string Hud => UnityEngine.Object.FindObjectsOfType<TextMeshProUGUI>()
-        .FirstOrDefault(text => text.name == "STRAFCHAT language")?.text;
+    public string Hud => GameObject.Find("STRAFCHAT language")?.GetComponent<TextMeshProUGUI>().text;
 
     /// <summary>The open mod menu, or null.</summary>
     public OptionList Menu => UnityEngine.Object.FindObjectsOfType<OptionList>().FirstOrDefault();

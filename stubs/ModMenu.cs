@@ -32,7 +32,7 @@ namespace ModMenu.Api
                 context.AppendHeader(plugin.Metadata.Name);
                 foreach (ConfigEntryBase entry in plugin.Config.Entries)
                     if (entry.Description.AcceptableValues is AcceptableValueList<string> values)
-                        context.AppendRow<DropdownDummy>(entry.Definition.Key).SetUp(entry, values.AcceptableValues);
+                        context.AppendRow(entry.Definition.Key).AddComponent<DropdownDummy>().SetUp(entry, values.AcceptableValues);
             }
             foreach (Action<OptionListContext> builder in builders) builder(context);
             return menu;
@@ -55,20 +55,21 @@ namespace ModMenu.Behaviours.OptionList
 
         internal OptionListContext(OptionList list) => this.list = list;
 
-        internal T AppendRow<T>(string label) where T : Component
+        /// <summary>A new row showing its label.</summary>
+        internal GameObject AppendRow(string label)
         {
             var row = new GameObject(label, typeof(RectTransform));
             row.transform.SetParent(list.transform, false);
             row.AddComponent<TextMeshProUGUI>().text = label;
             list.Rows.Add(row);
-            return typeof(T) == typeof(TextMeshProUGUI) ? row.GetComponent<T>() : row.AddComponent<T>();
+            return row;
         }
 
-        public void AppendHeader(string text) => AppendRow<TextMeshProUGUI>(text).fontStyle = FontStyles.Bold;
+        public void AppendHeader(string text) => AppendRow(text).GetComponent<TextMeshProUGUI>().fontStyle = FontStyles.Bold;
 
         public ButtonDummy AppendButton(string label, string buttonText, Action onClick)
         {
-            var dummy = AppendRow<ButtonDummy>(label);
+            var dummy = AppendRow(label).AddComponent<ButtonDummy>();
             dummy.ButtonText = buttonText;
             dummy.button.onClick.AddListener(() => onClick());
             return dummy;
