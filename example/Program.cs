@@ -19,6 +19,7 @@ static class Program
 {
     static World world;
     static readonly Dictionary<string, string> shown = new Dictionary<string, string>();
+    static long waiting; // frames left of a :wait, run at the loop's pace before the next command
 
     static int Main(string[] args)
     {
@@ -41,7 +42,7 @@ static class Program
         var clock = Stopwatch.StartNew();
         for (long frame = 0; ; frame++)
         {
-            if (commands.TryDequeue(out string command))
+            if (waiting == 0 && commands.TryDequeue(out string command))
             {
                 Console.WriteLine("> " + command);
                 if (command.Trim() == ":quit") break;
@@ -49,8 +50,12 @@ static class Program
                 catch (Exception e) when (e is ArgumentException or IOException or FormatException or InvalidDataException)
                 { Console.WriteLine("! " + e.Message); }
             }
-            else if (ended) break;
-            else world.Frame();
+            else if (ended && waiting == 0) break;
+            else
+            {
+                world.Frame();
+                if (waiting > 0) waiting--;
+            }
             Print(false);
             int ahead = (int)(frame * 1000 * World.FrameSeconds - clock.ElapsedMilliseconds);
             if (ahead > 0) Thread.Sleep(ahead);
@@ -76,7 +81,7 @@ static class Program
             case ":unmute": world.Player(first).textMuted = false; break;
             case ":explore": world.Steam.isInExplorationMap = first == "on"; break;
             case ":key": world.Press(Enum.Parse<KeyCode>(first)); break;
-            case ":wait": world.Run(float.Parse(first, System.Globalization.CultureInfo.InvariantCulture)); break;
+            case ":wait": waiting = (long)Math.Ceiling(float.Parse(first, System.Globalization.CultureInfo.InvariantCulture) / World.FrameSeconds); break;
             case ":menu": if (world.Menu == null) world.Press(KeyCode.Escape); else world.Frame(); break;
             case ":click":
                 ButtonDummy button = Row(first).GetComponent<ButtonDummy>();
