@@ -412,8 +412,8 @@ internal sealed class ChatInputStatus {
     }
     Array.Sort(widths);
     // The 90th percentile keeps one outlying label from widening every row; longer rows are
-    // cut with an ellipsis.
-    pickerWidth = widths[Mathf.Clamp(Mathf.CeilToInt(count * 0.9f) - 1, 0, count - 1)] + 2f;
+    // cut with an ellipsis. An empty list has no rows to measure.
+    pickerWidth = (count == 0 ? 0f : widths[Mathf.Clamp(Mathf.CeilToInt(count * 0.9f) - 1, 0, count - 1)]) + 2f;
   }
 
   TextMeshProUGUI Row(string name) {

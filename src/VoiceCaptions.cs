@@ -485,7 +485,8 @@ namespace Strafchat
 			// single shape.
 			var reply = job.Transcription.Status == TaskStatus.RanToCompletion
 				? job.Transcription.Result
-				: new VoiceReply().Fail("request crashed");
+				: new VoiceReply().Fail(job.Transcription.Exception?.GetBaseException() is Exception ex
+					? ex.GetType().Name + ": " + ex.Message : "cancelled");
 
 			if (reply.Text == null)
 			{

@@ -180,6 +180,16 @@ public class HostTests : IDisposable
 	}
 
 	[Fact]
+	public void Picker_opens_with_an_empty_list()
+	{
+		var status = new ChatInputStatus();
+		status.Picker(Array.Empty<string>(), null, 0);
+		status.Show(null, "en", false, false, 0f);
+		Assert.NotNull(GameObject.Find("STRAFCHAT language picker"));
+		status.Clear();
+	}
+
+	[Fact]
 	public void Missing_gives_the_first_drawable_character_the_font_lacks()
 	{
 		var font = TMP_Settings.defaultFontAsset;
