@@ -22,8 +22,8 @@ internal sealed class ChatInputStatus {
   TextMeshProUGUI label;
   int previousFrame = -2;
   float nextScan, width;
-  readonly TextMeshProUGUI[] pickerRows = new TextMeshProUGUI[8];
-  readonly TextMeshProUGUI[] pickerNativeRows = new TextMeshProUGUI[8];
+  readonly TextMeshProUGUI[] pickerRows = new TextMeshProUGUI[PickerRows];
+  readonly TextMeshProUGUI[] pickerNativeRows = new TextMeshProUGUI[PickerRows];
   RectTransform picker, pickerList, scrollTrack, scrollThumb, pickerBand;
   int scene;
   string[] pickerItems, pickerNatives, measuredItems;
@@ -201,7 +201,7 @@ internal sealed class ChatInputStatus {
         float scale = bounds.height > 1f ? bounds.height
           / Mathf.Max(1f, (field.transform as RectTransform).rect.height) : canvas.scaleFactor;
         // For example, a 14 pt chat font at scale 2 gives 14 × 1.2857143 × 2 = 36.
-        fontSize = Mathf.Max(1f, field.textComponent.fontSize * 1.2857143f * scale);
+        fontSize = Mathf.Max(1f, field.textComponent.fontSize * ChatText.RowToInputSize * scale);
         // With only the panel shown, the row sits one font size above its bottom edge.
         rowY = fieldVisible ? bounds.center.y : panelBounds.yMin + fontSize;
       }

@@ -639,5 +639,5 @@ static partial class ChatText
  /// Longer terms are listed first so the alternation prefers them. Lookarounds stand in for \b so
  /// terms ending in non-ASCII letters or symbols still get word edges.
  /// </summary>
- static string Words(IEnumerable<string> terms) => $@"(?<![\p{{L}}\p{{N}}_])(?:{string.Join("|", terms.Distinct(StringComparer.OrdinalIgnoreCase).OrderByDescending(s => s.Length).Select(Regex.Escape))})(?![\p{{L}}\p{{N}}_])";
+ static string Words(IEnumerable<string> terms) => $@"(?<!{Edges})(?:{string.Join("|", terms.Distinct(StringComparer.OrdinalIgnoreCase).OrderByDescending(s => s.Length).Select(Regex.Escape))})(?!{Edges})";
 }

@@ -191,7 +191,7 @@ namespace Strafchat
         {
             // A translation over 500 characters is never sent, but untranslated text is sent at
             // any length.
-            if ((!translated || filtered.Length <= 500) && send(filtered)) return true;
+            if ((!translated || filtered.Length <= ChatText.WireLimit) && send(filtered)) return true;
             if (!translated) return false;
             string fallback = filter(original);
             // The original is retried only when its filtered form differs, so the same failed text

@@ -28,7 +28,7 @@ internal sealed class LocalModel:IDisposable {
 	internal readonly string Key = Guid.NewGuid().ToString("N");
 	// Chat completions address of the loopback server, set while it serves requests
 	internal volatile Uri Endpoint;
-	internal volatile string Status = "Starting translator";
+	internal volatile string Status = Starting;
 	private readonly CancellationTokenSource stop = new();
 	private readonly Task previous;
 	private bool mayDownload;
@@ -792,10 +792,10 @@ private void CheckDisk(long bytes) {
 	}
 	// An unknown free size skips the check. Example: 5 GiB free for a 4.5 GiB download leaves 0.5
 	// GiB, under the 1 GiB floor, so it throws saying 5.5 GiB is needed.
-	if (Headroom.FreeDisk(cache) is {} free&&free-bytes<1_073_741_824L) {
+	if (Headroom.FreeDisk(cache) is {} free&&free-bytes<Headroom.DiskMargin) {
 		throw new ShortOfSpaceException(
 			"Not enough disk space: "+Headroom.Size(free)+" free, "
-			+Headroom.Size(bytes+1_073_741_824L)+" needed for the download."
+			+Headroom.Size(bytes+Headroom.DiskMargin)+" needed for the download."
 		);
 	}
 }

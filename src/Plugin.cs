@@ -179,7 +179,7 @@ public sealed class Plugin : BaseUnityPlugin
                         evidence.Hint(LobbyTitleLanguage((CSteamID)lobby));
             }
             if (observe && evidence.Vote)
-                observed.Observe(him, evidence.Language, evidence.Certain ? 3 : 2);
+                observed.Observe(him, evidence.Language, evidence.Certain ? LanguageHistory.Certain : LanguageHistory.Vote);
             // Added after the snapshot, so the context never contains the message being
             // translated.
             conversation.Add(him, plain, wall);
@@ -383,7 +383,7 @@ public sealed class Plugin : BaseUnityPlugin
         }
         string to = TargetFor(plain, source, true);
         // Messages of 500 characters or more are sent untranslated.
-        bool translate = to != source && typed.Length < 500;
+        bool translate = to != source && typed.Length < ChatText.WireLimit;
         // The queue holds at most 12 messages. Flushing sends the queued originals first, and
         // returning true sends this one after them, so the order of messages is kept. The
         // model-down branch above works the same way.
@@ -434,7 +434,7 @@ public sealed class Plugin : BaseUnityPlugin
             try
             {
                 // An unchanged result means the translation did not fit in 500 characters.
-                text = ChatText.Append(pending.Original, pending.Target, pending.Job.Result, 500);
+                text = ChatText.Append(pending.Original, pending.Target, pending.Job.Result, ChatText.WireLimit);
                 if (text == pending.Original) skipped = "chat limit";
             }
             catch (Exception e)
@@ -532,7 +532,7 @@ public sealed class Plugin : BaseUnityPlugin
             if (ChatText.IsCommand(typed)) return lobby.SendChatMessage(filtered);
             bool translation = mod.replay.Read(field, typed) != typed;
             bool sent = SubmissionReplay.Send(filtered, typed, translation,
-                lobby.SendChatMessage, text => FilterSystem.FilterString(text, true, 500));
+                lobby.SendChatMessage, text => FilterSystem.FilterString(text, true, ChatText.WireLimit));
             if (!sent) mod.KeepDraft(typed);
             return sent;
         }
@@ -671,7 +671,7 @@ public sealed class Plugin : BaseUnityPlugin
         // IndexOf gives -1 for an unknown value, which clamps to 0 (Auto).
         pickerIndex = Math.Max(0, Array.IndexOf(PickerNames(), target.Value));
         // Same order as PickerNames, so pickerIndex indexes both arrays.
-        pickerShown = new[] { "Auto" }.Concat(languageCodes.Select(Languages.Name)).ToArray();
+        pickerShown = new[] { Languages.Auto }.Concat(languageCodes.Select(Languages.Name)).ToArray();
         pickerNative = new string[] { null }.Concat(languageCodes.Select(Languages.Native)).ToArray();
         repeatAt = float.MaxValue;
         pickerOpen = true;
@@ -726,7 +726,7 @@ public sealed class Plugin : BaseUnityPlugin
             args.ChangedSetting == hearVoice) restartEngine = true;
         // Autodownload restarts only a runtime that is not ready or is missing the voice model.
         if (args.ChangedSetting == autoDownload &&
-            (modelRuntime == null || modelRuntime.Status != "Local model ready" || modelRuntime.VoiceMissing))
+            (modelRuntime == null || modelRuntime.Status != LocalModel.Ready || modelRuntime.VoiceMissing))
             restartEngine = true;
         if (args.ChangedSetting == myLanguage || args.ChangedSetting == target) rerouteChat = true;
         settingsDirty = true;
@@ -782,7 +782,7 @@ public sealed class Plugin : BaseUnityPlugin
         catch (Exception e) { startupError = "Translator crashed: restart the game"; Logger.LogError(Private("Translator failed to start: " + e)); }
     }
 
-    string[] PickerNames() => new[] { "Auto" }.Concat(languageCodes.Select(Languages.Label)).ToArray();
+    string[] PickerNames() => new[] { Languages.Auto }.Concat(languageCodes.Select(Languages.Label)).ToArray();
     void SetQuietly(ConfigEntry<string> entry, string value) { normalizing = entry; try { entry.Value = value; } finally { normalizing = null; } }
     /// <summary>
     /// Normalizes the model name and both language selections to the model's language set. Picker
@@ -816,7 +816,7 @@ public sealed class Plugin : BaseUnityPlugin
         ConfigEntry<string> entry = Config.Bind("Languages", key, initial,
             new ConfigDescription(description, new PickerValues<string>(PickerNames())));
         // Stores the label form. Unknown values become "Auto".
-        entry.Value = Languages.Label(Lang(entry.Value)) ?? "Auto";
+        entry.Value = Languages.Label(Lang(entry.Value)) ?? Languages.Auto;
         return entry;
     }
 
@@ -987,14 +987,14 @@ public sealed class Plugin : BaseUnityPlugin
         try { voice?.LateUpdate(); }
         catch (Exception e) { VoiceFailed(e); }
         string status = startupError ?? modelRuntime?.Shown;
-        if (status == null || status == "Local model ready") status = translator?.LastError;
+        if (status == null || status == LocalModel.Ready) status = translator?.LastError;
         bool noticing = noticeSeconds > 0;
         // The notice counts down only while in a lobby with no error showing.
         if (noticing && lobbyId != 0 && status == null) noticeSeconds -= Time.unscaledDeltaTime;
         string hud = LocalModel.HudText(status, showSpeed.Value ? lastSendMs : -1, modelRuntime?.Backend, lastSendTimedOut,
             noticing ? notice : modelRuntime?.Warning ?? VoiceWarning());
         float now = Time.unscaledTime;
-        bool failing = status != null && status != "Local model ready";
+        bool failing = status != null && status != LocalModel.Ready;
         inputStatus.Picker(pickerOpen ? pickerShown : null, pickerNative, pickerIndex);
         if (lobbyId != 0)
         {
@@ -1084,8 +1084,7 @@ public sealed class Plugin : BaseUnityPlugin
     }
 
     static string FileLocation(string fileName) => "File " + fileName + " in folder " + ShownCacheFolder();
-    static string ShownCacheFolder() => ModelCache.DisplayFolder(Path.GetFullPath(ModelCacheFolder),
-        Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
+    static string ShownCacheFolder() => ModelCache.DisplayFolder(Path.GetFullPath(ModelCacheFolder), Home,
         Application.platform == RuntimePlatform.WindowsPlayer,
         Environment.GetEnvironmentVariable("STEAM_COMPAT_DATA_PATH"));
 

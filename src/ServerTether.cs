@@ -23,7 +23,7 @@ internal static class ServerTether
 		{
 			// The format is "<server pid> <game pid>", which Sweep parses. A write failure only
 			// warns, because the tether below works without the file.
-			File.WriteAllText(Path.Combine(cache, "llama-server.pid"), server.Id.ToString() + " " + id);
+			File.WriteAllText(Path.Combine(cache, PidFile), server.Id.ToString() + " " + id);
 		}
 		catch (IOException ex)
 		{
@@ -56,7 +56,7 @@ internal static class ServerTether
 	{
 		try
 		{
-			File.Delete(Path.Combine(cache, "llama-server.pid"));
+			File.Delete(Path.Combine(cache, PidFile));
 		}
 		catch (IOException)
 		{
@@ -72,7 +72,7 @@ internal static class ServerTether
 	/// </summary>
 	internal static void Sweep(string cache, Action<string> log)
 	{
-		string path = Path.Combine(cache, "llama-server.pid");
+		string path = Path.Combine(cache, PidFile);
 		string[] parts;
 		try
 		{

@@ -281,10 +281,7 @@ namespace Strafchat
                 content.Add(new JObject
                 {
                     ["type"] = "text",
-                    ["text"] = "Transcribe the following speech segment in the language spoken into "
-                        + "text in that language. Only output the transcription, with no newlines. "
-                        + "If there is no clear speech, reply with a single dash. "
-                        + "Then add a new line holding only the ISO 639-1 code of the spoken language."
+                    ["text"] = VoiceClip.Prompt
                 });
                 content.Add(new JObject { ["type"] = "input_audio",
                     ["input_audio"] = new JObject { ["data"] = Convert.ToBase64String(wav), ["format"] = "wav" } });
@@ -451,7 +448,7 @@ namespace Strafchat
             {
                 style += "Translate the player's message into " + LanguageName(target) + ". "
                     + protect + "Keep tone, meaning, names, emoji and ZXQ-number-QXZ tokens. "
-                    + "Always keep I and you in the translation, even where the language usually omits them. "
+                    + KeepSubject + " "
                     + "Return only the message.";
                 if (sourceHint != null)
                     style += " Possible language: " + LanguageName(sourceHint) + ". Trust the message first.";

@@ -845,7 +845,7 @@ namespace Strafchat
 			var line = text.rectTransform;
 			line.pivot = new Vector2(0, 1);
 			line.anchorMin = line.anchorMax = new Vector2(0, 1);
-			line.anchoredPosition = new Vector2(nameLeft, -(HeaderHeight + 2));
+			line.anchoredPosition = new Vector2(nameLeft, -(HeaderHeight + Gap));
 			line.sizeDelta = new Vector2(width - nameLeft, size);
 
 			entry.Label = text;
@@ -996,13 +996,13 @@ namespace Strafchat
 			// Never shorter than one line of text, even with nothing to show.
 			entry.Label.rectTransform.sizeDelta = new Vector2(width - nameLeft, Mathf.Max(words, size));
 	
-			entry.Label.rectTransform.anchoredPosition = new Vector2(nameLeft, -(top + 2));
+			entry.Label.rectTransform.anchoredPosition = new Vector2(nameLeft, -(top + Gap));
 
-			var height = top + (reading ? 2 + words : 0);
+			var height = top + (reading ? Gap + words : 0);
 
 			if (busy)
 			{
-				entry.Dots.anchoredPosition = new Vector2(nameLeft, -(height + 2 + above / 2));
+				entry.Dots.anchoredPosition = new Vector2(nameLeft, -(height + Gap + above / 2));
 
 				for (var d = 0; d < entry.Dot.Length; d++)
 				{
@@ -1011,7 +1011,7 @@ namespace Strafchat
 					entry.Dot[d].color = new Color(1, 1, 1, 0.3f + 0.7f * Mathf.Max(0, Mathf.Sin(now * 6 - d * 0.9f)));
 				}
 
-				height += 2 + above;
+				height += Gap + above;
 			}
 
 			if (entry.Dots.gameObject.activeSelf != busy) entry.Dots.gameObject.SetActive(busy);
@@ -1181,19 +1181,19 @@ namespace Strafchat
 					// Decoded at a fixed 16000 Hz. At that rate the 32000-byte buffer holds one
 					// second of 16-bit samples.
 					var status = SteamUser.DecompressVoice(packet, written, decoded, (uint) decoded.Length,
-						out var length, 16000);
+						out var length, VoiceClip.Rate);
 
 					// The library reports the size it needs in `length`, so the buffer is grown to
 					// that and the decode is tried once more.
 					if (status == EVoiceResult.k_EVoiceResultBufferTooSmall)
 					{
 						decoded = new byte[(int) length];
-						status = SteamUser.DecompressVoice(packet, written, decoded, (uint) decoded.Length, out length, 16000);
+						status = SteamUser.DecompressVoice(packet, written, decoded, (uint) decoded.Length, out length, VoiceClip.Rate);
 					}
 
 					if (status == EVoiceResult.k_EVoiceResultOK && length > 0)
 					{
-						captions.Mic(decoded, (int) length, 16000);
+						captions.Mic(decoded, (int) length, VoiceClip.Rate);
 					}
 				}
 
