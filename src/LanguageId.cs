@@ -31,17 +31,17 @@ namespace Strafchat
         {
             if (reader.ReadInt32() != Magic || reader.ReadInt32() != Version) throw Unexpected();
             dim = reader.ReadInt32(); reader.ReadInt32(); reader.ReadInt32(); reader.ReadInt32(); reader.ReadInt32();
-            int loss = reader.ReadInt32(), model = reader.ReadInt32(), kind = reader.ReadInt32();
+            int wordNgrams = reader.ReadInt32(), loss = reader.ReadInt32(), model = reader.ReadInt32();
             bucket = reader.ReadInt32(); minn = reader.ReadInt32(); maxn = reader.ReadInt32();
             reader.ReadInt32(); reader.ReadDouble();
             // Any other values in these three header fields reject the file.
-            if (loss != HierarchicalSoftmax || model != HierarchicalSoftmax || kind != Supervised) throw Unexpected();
+            if (wordNgrams != 1 || loss != HierarchicalSoftmax || model != Supervised) throw Unexpected();
 
-            int row = reader.ReadInt32(); wordCount = reader.ReadInt32();
+            int entries = reader.ReadInt32(); wordCount = reader.ReadInt32();
             int labels = reader.ReadInt32(); reader.ReadInt64(); long keptCount = reader.ReadInt64();
             languages = new string[labels]; known = new bool[labels]; long[] counts = new long[labels];
             var word = new List<byte>(32);
-            for (int at = 0; at < row; at++)
+            for (int at = 0; at < entries; at++)
             {
                 word.Clear();
                 // Entries are zero-terminated UTF-8 bytes, followed by a count and one byte that
@@ -78,9 +78,9 @@ namespace Strafchat
             normCentroids = Floats(reader, Centroids);
             // The output matrix must be stored as plain floats.
             if (reader.ReadBoolean()) throw Unexpected();
-            long hidden = reader.ReadInt64();
+            long outputRows = reader.ReadInt64();
             if (reader.ReadInt64() != dim) throw Unexpected();
-            output = Floats(reader, (int)(hidden * dim));
+            output = Floats(reader, (int)(outputRows * dim));
 
             // The Huffman tree built from the label counts.
             left = new int[2 * labels - 1]; right = new int[2 * labels - 1]; long[] weight = new long[2 * labels - 1];
