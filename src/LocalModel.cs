@@ -253,7 +253,7 @@ internal sealed class LocalModel:IDisposable {
 					// 2 GB hashed, gives 90*2/4 = 45%. Math.Max keeps the divisor at least 1 when
 					// neither file exists.
 					long checkedBytes=0, toCheck=Size(modelFile)+Size(VoiceEnabled?Path.Combine(cache,Choice.ProjectorFile):null);
-					void RateHash(int bytes) {
+					void CountHashed(int bytes) {
 						checkedBytes+=bytes;
 						startPercent=(int)(CheckedPercent*checkedBytes/Math.Max(1,toCheck));
 					}
@@ -273,13 +273,13 @@ internal sealed class LocalModel:IDisposable {
 						startPercent=0;
 						Status=Starting;
 					}
-					bool weightsNeeded=!Verified(modelFile,Choice.Hash,stop.Token,RateHash);
+					bool weightsNeeded=!Verified(modelFile,Choice.Hash,stop.Token,CountHashed);
 					if (weightsNeeded&&!autoDownload) {
 						log($"{Choice.FileName} failed verification and Autodownload models is off.");
 						Status=NotDownloaded;
 						return;
 					}
-					bool projectorNeeded=VoiceEnabled&&!Verified(Path.Combine(cache,Choice.ProjectorFile),Choice.ProjectorHash,stop.Token,RateHash);
+					bool projectorNeeded=VoiceEnabled&&!Verified(Path.Combine(cache,Choice.ProjectorFile),Choice.ProjectorHash,stop.Token,CountHashed);
 					if (projectorNeeded&&!autoDownload) {
 						log($"{Choice.ProjectorFile} is not downloaded and Autodownload models is off. Voice captions are off.");
 						VoiceEnabled=false;
@@ -383,11 +383,11 @@ internal sealed class LocalModel:IDisposable {
 		CancellationToken token,
 		bool cpuOnly=false
 	) {
-		bool hardware=runtime==VulkanRuntime(platform);
+		bool vulkan=runtime==VulkanRuntime(platform);
 		bool metal=!cpuOnly&&runtime.StartsWith("macos-",StringComparison.Ordinal);
 		// Memory is checked before the runtime download, so a model that can't fit costs no
 		// download.
-		CheckMemory(hardware);
+		CheckMemory(vulkan);
 		startPercent=CheckedPercent;
 		Status=SettingUp;
 		// A Vulkan runtime download gets one minute, so a slow one can't hold up the CPU fallback
@@ -395,23 +395,23 @@ internal sealed class LocalModel:IDisposable {
 		// Only the Vulkan runtime setup is limited to 60 s. CPU runtimes inherit just the stop
 		// token.
 		using (CancellationTokenSource setupLimit=CancellationTokenSource.CreateLinkedTokenSource(token)) {
-			if (hardware) {
+			if (vulkan) {
 				setupLimit.CancelAfter(TimeSpan.FromSeconds(60));
 			}
 			try {
 				server=await InstallRuntime(download,runtime,setupLimit.Token).ConfigureAwait(false);
-			} catch (OperationCanceledException) when (hardware&&!token.IsCancellationRequested) {
+			} catch (OperationCanceledException) when (vulkan&&!token.IsCancellationRequested) {
 				throw new TimeoutException("Vulkan runtime download did not finish within 60 seconds");
 			}
 		}
 		Process process=null;
-		bool offloaded=hardware||metal;
+		bool offloaded=vulkan||metal;
 		try {
 			token.ThrowIfCancellationRequested();
 			int port=FreePort();
 			// With layers offloaded the CPU does little work, so two threads suffice.
 			int threads=offloaded?2: CpuThreads(Environment.ProcessorCount);
-			string attach=(Path.GetFileNameWithoutExtension(server)=="llama"?"serve ":"")+
+			string arguments=(Path.GetFileNameWithoutExtension(server)=="llama"?"serve ":"")+
 				$"--model \"{Choice.FileName}\" "+
 				"--alias strafchat --host 127.0.0.1 --port "+port
 				+ $" --api-key {Key}"
@@ -421,7 +421,7 @@ internal sealed class LocalModel:IDisposable {
 				+ BackendArguments(runtime,platform,cpuOnly);
 			startPercent=LoadingPercent;
 			Status=Loading;
-			ProcessStartInfo run=new(server,attach) {
+			ProcessStartInfo run=new(server,arguments) {
 				WorkingDirectory=cache,
 				UseShellExecute=false,CreateNoWindow=true,
 				RedirectStandardOutput=true,RedirectStandardError=true
@@ -510,14 +510,14 @@ internal sealed class LocalModel:IDisposable {
 			}
 
 			// The offload line may come just after the server answers
-			if (hardware||metal) {
+			if (vulkan||metal) {
 				await Task.WhenAny(offload.Task,Task.Delay(1000,token)).ConfigureAwait(false);
 				token.ThrowIfCancellationRequested();
 			}
 			// Vulkan or Metal with zero confirmed layers, or no offload line within the extra
 			// second, counts as a failed GPU start.
 			bool gpu=offload.Task.IsCompleted&&offload.Task.Result>0;
-			if (hardware&&(!gpu||process.HasExited)) {
+			if (vulkan&&(!gpu||process.HasExited)) {
 				throw new IOException("No GPU layers were confirmed");
 			}
 			if (metal&&(!gpu||process.HasExited)) {
@@ -669,20 +669,20 @@ internal sealed class LocalModel:IDisposable {
 		string archive="llama-"+Release+"-bin-"+runtime+extension;
 		// Extraction happens in a staging folder, and the installed folder appears only complete
 		// through a single move.
-		string stageing=Path.Combine(cache,"stage-"+Guid.NewGuid().ToString("N"));
-		Directory.CreateDirectory(stageing);
+		string staging=Path.Combine(cache,"stage-"+Guid.NewGuid().ToString("N"));
+		Directory.CreateDirectory(staging);
 		try {
-			string downloaded=Path.Combine(stageing,"runtime"+extension);
+			string downloaded=Path.Combine(staging,"runtime"+extension);
 			log($"Downloading llama.cpp {Release} for {runtime}.");
 			await Download(client,"https://github.com/ggml-org/llama.cpp/releases/download/"+
 				Release+"/"+archive,downloaded,hash,token).ConfigureAwait(false);
 			{
 				if (windows) {
-					System.IO.Compression.ZipFile.ExtractToDirectory(downloaded,stageing);
+					System.IO.Compression.ZipFile.ExtractToDirectory(downloaded,staging);
 				} else {
 					// Extracts with the system tar. A non-zero exit fails the install.
 					ProcessStartInfo start=new("/usr/bin/tar","-xzf runtime.tar.gz") {
-						WorkingDirectory=stageing,UseShellExecute=false
+						WorkingDirectory=staging,UseShellExecute=false
 					};
 					using Process process=Process.Start(start)
 						?? throw new IOException("Could not start tar");
@@ -693,13 +693,13 @@ internal sealed class LocalModel:IDisposable {
 				}
 				File.Delete(downloaded);
 				// Throws when the archive has no server, before the folder is ever installed.
-				FindServer(stageing);
+				FindServer(staging);
 				// Written last so the manifest records the extracted files. Intact compares
 				// against it on later starts.
-				WriteManifest(stageing);
+				WriteManifest(staging);
 				token.ThrowIfCancellationRequested();
 				try {
-					Directory.Move(stageing,installed);
+					Directory.Move(staging,installed);
 				} catch (IOException) when (Directory.Exists(installed)) {
 					// Another instance moved its copy into place first
 				}
@@ -707,8 +707,8 @@ internal sealed class LocalModel:IDisposable {
 				return FindServer(installed);
 			}
 		} finally {
-			if (Directory.Exists(stageing)) {
-				Directory.Delete(stageing,true);
+			if (Directory.Exists(staging)) {
+				Directory.Delete(staging,true);
 			}
 		}
 	}
