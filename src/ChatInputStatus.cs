@@ -206,25 +206,25 @@ internal sealed class ChatInputStatus {
         rowY = fieldVisible ? bounds.center.y : panelBounds.yMin + fontSize;
       }
     }
-    var pickerFont = chosen == null ? TMP_Settings.defaultFontAsset : chosen.textComponent.font;
+    var chatFont = chosen == null ? TMP_Settings.defaultFontAsset : chosen.textComponent.font;
     // Text and width are rebuilt only when an input or the font changes.
-    if (label.font != pickerFont || previousLanguage != language || previousSource != source
+    if (label.font != chatFont || previousLanguage != language || previousSource != source
         || previousAuto != automatic || previousNote != note || label.fontSize != fontSize) {
-      if (pickerFont != null) label.font = pickerFont;
+      if (chatFont != null) label.font = chatFont;
       label.fontSize = fontSize;
       // Not every font can draw the arrow.
       var arrow = label.font != null && label.font.HasCharacter('→', true, true) ? "→" : "->";
-      var label2 = language == null ? ""
+      var languageText = language == null ? ""
         : automatic ? "auto(" + language + ")" : language;
       // For example "en", "fr" and automatic give "en→auto(fr)". A manual language equal to the
       // source shows no source.
       if (source != null && language != null && (automatic || source != language))
-        label2 = source + arrow + label2;
+        languageText = source + arrow + languageText;
       previousSource = source;
-      bool text = !string.IsNullOrEmpty(note);
-      display = !text ? label2 : label2.Length == 0 ? note : note + "  " + label2;
+      bool hasNote = !string.IsNullOrEmpty(note);
+      display = !hasNote ? languageText : languageText.Length == 0 ? note : note + "  " + languageText;
       // Right of the chat, the languages come first so they sit next to it.
-      mirrored = !text ? label2 : label2.Length == 0 ? note : label2 + "  " + note;
+      mirrored = !hasNote ? languageText : languageText.Length == 0 ? note : languageText + "  " + note;
       previousNote = note;
       // " W" reserves room for the spinner frame and its space, so the width doesn't change while
       // it spins.
@@ -296,7 +296,7 @@ internal sealed class ChatInputStatus {
     picker.gameObject.SetActive(true);
     // At least 1/64 of the screen height, e.g. 1080 px gives 16.875, rounded to 17.
     float size = Mathf.Round(Mathf.Max(label.fontSize * 0.95f, Screen.height / 64f));
-    float row2 = Mathf.Round(size * 1.5f);
+    float rowHeight = Mathf.Round(size * 1.5f);
     float pad = Mathf.Round(size * 0.7f);
     float card = Mathf.Round(size * 0.45f);
     // Widths are measured again only when the list or the size changes.
@@ -311,7 +311,7 @@ internal sealed class ChatInputStatus {
     // clamps top to 13.5, so top may be fractional.
     float top = Mathf.Clamp(pickerSelected - 2f, 0f, pickerItems.Length - visible);
     int first = Mathf.FloorToInt(top);
-    float height = Mathf.Round(visible * row2);
+    float height = Mathf.Round(visible * rowHeight);
     pickerList.anchoredPosition = new Vector2(0f, -card);
     pickerList.sizeDelta = new Vector2(pad * 2 + pickerWidth, height);
 
@@ -330,13 +330,13 @@ internal sealed class ChatInputStatus {
             pickerWidth - Spacing(size) - nativeWidths[item]))
         : pickerWidth;
       // Rows snap to whole pixels.
-      float y = Mathf.Round(-(item - top) * row2);
+      float y = Mathf.Round(-(item - top) * rowHeight);
       bool selected = item == pickerSelected;
       var tint = new Color(1f, 1f, 1f, selected ? 1f : 0.6f);
       if (selected) {
         pickerBand.GetComponent<UnityEngine.UI.Image>().color = new Color(
           label.color.r, label.color.g, label.color.b, 0.35f);
-        pickerBand.sizeDelta = new Vector2(pad * 2 + pickerWidth, row2);
+        pickerBand.sizeDelta = new Vector2(pad * 2 + pickerWidth, rowHeight);
         pickerBand.anchoredPosition = new Vector2(0f, y);
       }
       if (row.font != label.font && label.font != null) row.font = label.font;
@@ -345,16 +345,16 @@ internal sealed class ChatInputStatus {
       row.color = tint;
       // Twice a row tall and raised half a row, the text's midline falls on the centre of its
       // band.
-      row.rectTransform.sizeDelta = new Vector2(nameWidth, row2 * 2f);
-      row.rectTransform.anchoredPosition = new Vector2(pad, y + row2 / 2f);
+      row.rectTransform.sizeDelta = new Vector2(nameWidth, rowHeight * 2f);
+      row.rectTransform.anchoredPosition = new Vector2(pad, y + rowHeight / 2f);
       if (nativeRow.enabled) {
         float pairGap = nameWidth + Spacing(size);
         if (nativeRow.font != nativeFonts[item]) nativeRow.font = nativeFonts[item];
         nativeRow.fontSize = size;
         nativeRow.text = pickerNatives[item];
         nativeRow.color = new Color(tint.r, tint.g, tint.b, tint.a * 0.7f);
-        nativeRow.rectTransform.sizeDelta = new Vector2(pickerWidth - pairGap, row2 * 2f);
-        nativeRow.rectTransform.anchoredPosition = new Vector2(pad + pairGap, y + row2 / 2f);
+        nativeRow.rectTransform.sizeDelta = new Vector2(pickerWidth - pairGap, rowHeight * 2f);
+        nativeRow.rectTransform.anchoredPosition = new Vector2(pad + pairGap, y + rowHeight / 2f);
       }
     }
     bool scrolling = pickerItems.Length > visible;
@@ -376,12 +376,12 @@ internal sealed class ChatInputStatus {
     var popup = new Vector2(pad * 2 + pickerWidth + (scrolling ? card + thickness : 0f),
       height + card * 2);
     float x = right ? at.x : at.x + extent.x - popup.x;
-    float y2 = at.y + extent.y / 2 + gap;
+    float popupY = at.y + extent.y / 2 + gap;
     // Flips below the label when the list would pass the top of the safe area.
-    if (y2 + popup.y > safe.yMax) y2 = at.y - extent.y / 2 - gap - popup.y;
+    if (popupY + popup.y > safe.yMax) popupY = at.y - extent.y / 2 - gap - popup.y;
     picker.sizeDelta = popup;
     picker.anchoredPosition = new Vector2(Mathf.Clamp(x, safe.xMin, safe.xMax - popup.x),
-      Mathf.Clamp(y2, safe.yMin, safe.yMax - popup.y));
+      Mathf.Clamp(popupY, safe.yMin, safe.yMax - popup.y));
   }
 
   static float Spacing(float size) {

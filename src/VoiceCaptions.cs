@@ -675,7 +675,7 @@ namespace Strafchat
 		// text and converted from its canvas's scale into the list's.
 		private static float TextSize(Canvas canvas)
 		{
-			float left = canvas != null && canvas.scaleFactor > 0 ? canvas.scaleFactor : 1f;
+			float listScale = canvas != null && canvas.scaleFactor > 0 ? canvas.scaleFactor : 1f;
 
 			var lobby = LobbyChatUILogic.Instance;
 			var input = lobby != null ? Plugin.Input(lobby) : null;
@@ -687,7 +687,7 @@ namespace Strafchat
 				// the list's, and taken at 90%. A 14-point input with equal scales gives 14 × 18 /
 				// 14 × 0.9 = 16.2.
 				return Mathf.Clamp(
-					input.textComponent.fontSize * 18f / 14f * lobbyCanvas.scaleFactor / left * 0.9f,
+					input.textComponent.fontSize * 18f / 14f * lobbyCanvas.scaleFactor / listScale * 0.9f,
 					10f,
 					28f);
 			}
@@ -978,7 +978,7 @@ namespace Strafchat
 			// The caption fades out over its last second.
 			entry.Label.alpha = talking | busy ? 1 : Mathf.Clamp01(remaining);
 
-			var above = size * 1.25f;
+			var dotsHeight = size * 1.25f;
 
 			if (reading)
 			{
@@ -1002,7 +1002,7 @@ namespace Strafchat
 
 			if (busy)
 			{
-				entry.Dots.anchoredPosition = new Vector2(nameLeft, -(height + Gap + above / 2));
+				entry.Dots.anchoredPosition = new Vector2(nameLeft, -(height + Gap + dotsHeight / 2));
 
 				for (var d = 0; d < entry.Dot.Length; d++)
 				{
@@ -1011,7 +1011,7 @@ namespace Strafchat
 					entry.Dot[d].color = new Color(1, 1, 1, 0.3f + 0.7f * Mathf.Max(0, Mathf.Sin(now * 6 - d * 0.9f)));
 				}
 
-				height += Gap + above;
+				height += Gap + dotsHeight;
 			}
 
 			if (entry.Dots.gameObject.activeSelf != busy) entry.Dots.gameObject.SetActive(busy);
@@ -1068,7 +1068,7 @@ namespace Strafchat
 			{
 				var decode = AccessTools.Method(typeof(HeathenEngineering.SteamworksIntegration.API.Voice.Client),
 					"DecompressVoice");
-				var shared = AccessTools.Method(typeof(DecodePatch), nameof(Decompress));
+				var replacement = AccessTools.Method(typeof(DecodePatch), nameof(Decompress));
 
 				// Counted afresh on each transpile, so the number reflects the current method
 				// body.
@@ -1089,7 +1089,7 @@ namespace Strafchat
 					code.opcode = OpCodes.Ldarg_0;
 					code.operand = null;
 					yield return code;
-					yield return new CodeInstruction(OpCodes.Call, shared);
+					yield return new CodeInstruction(OpCodes.Call, replacement);
 				}
 			}
 
@@ -1136,7 +1136,7 @@ namespace Strafchat
 			private static IEnumerable<CodeInstruction> Transpile(IEnumerable<CodeInstruction> instructions)
 			{
 				var take = AccessTools.Method(typeof(SteamUser), nameof(SteamUser.GetVoice));
-				var shared = AccessTools.Method(typeof(MicPatch), nameof(GetVoice));
+				var replacement = AccessTools.Method(typeof(MicPatch), nameof(GetVoice));
 
 				MicHooks = 0;
 
@@ -1151,7 +1151,7 @@ namespace Strafchat
 					MicHooks++;
 
 					// Same arguments, same result: only the target changes.
-					code.operand = shared;
+					code.operand = replacement;
 					yield return code;
 				}
 			}
