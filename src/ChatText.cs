@@ -28,7 +28,7 @@ static partial class ChatText
   ("әғқңөұүһ", "kk"), ("іїєґ", "uk"), ("ђјљњћџ", "sr"), ("ơư", "vi"), ("șț", "ro"),
   ("ñ", "es"), ("ł", "pl"), ("şğı", "tr"), ("řůě", "cs")
  ];
- static readonly HashSet<string> StarredTags = new() { "size", "mark", "scale", "SIZE", "MARK", "SCALE" };
+ static readonly HashSet<string> NeverClosedTags = new() { "size", "mark", "scale", "SIZE", "MARK", "SCALE" };
  static readonly HashSet<string> StandaloneTags = new(
   new[] { "br", "sprite", "space", "page", "pos", "alpha", "nbsp", "zwsp" }
    .SelectMany(tag => new[] { tag, tag.ToUpperInvariant() }));
@@ -179,7 +179,7 @@ static partial class ChatText
  internal static string ProtectTerms(string text, List<string> names, string target = null)
  {
   var keys = target == null ? [] : KeyboardKeys.In(text).ToArray();
-  var urls = Protected.Match(text);
+  var term = Protected.Match(text);
   var replaced = new StringBuilder();
   int index = 0, keyIndex = 0; // a keyboard key is a complete protected target
   while (index < text.Length)
@@ -193,13 +193,13 @@ static partial class ChatText
     replaced.Append(Marker(names.Count));
     names.Add(key);
     index += key.Length;
-    while (urls.Success && urls.Index < index) urls = urls.NextMatch();
+    while (term.Success && term.Index < index) term = term.NextMatch();
     continue;
    }
 
-   if (!urls.Success || urls.Index != index) { replaced.Append(text[index++]); continue; }
-   var value = urls.Value;
-   urls = urls.NextMatch();
+   if (!term.Success || term.Index != index) { replaced.Append(text[index++]); continue; }
+   var value = term.Value;
+   term = term.NextMatch();
    index += value.Length;
    // Shorthand that is not kept for this target stays in the text so it can be translated.
    if (!Keep(value, target)) { replaced.Append(value); continue; }
@@ -290,10 +290,10 @@ static partial class ChatText
   }
   if (end != wire.Length) return wire;
   foreach (Match match in matches) langs.Add(match.Groups["lang"].Value.ToLowerInvariant());
-  var battleship = wire[..start];
-  var battleshipSize = LocalSize.Match(battleship);
-  return battleshipSize.Success && battleship.EndsWith("</size>", StringComparison.Ordinal)
-   ? battleship[battleshipSize.Length..^7] : battleship;
+  var original = wire[..start];
+  var originalSize = LocalSize.Match(original);
+  return originalSize.Success && original.EndsWith("</size>", StringComparison.Ordinal)
+   ? original[originalSize.Length..^7] : original;
  }
 
  internal static string FormatReceived(string wire, float width, Func<string, float> measure)
@@ -306,7 +306,7 @@ static partial class ChatText
   var translation = Translation.Match(wire);
   if (LocalSize.IsMatch(wire) &&
    wire[..translation.Index].EndsWith("</size>", StringComparison.Ordinal)) return wire;
-  var literations = wire[translation.Index..];
+  var translationBlocks = wire[translation.Index..];
   // This is the star-fenced original with 10 leading and 7 trailing asterisks. The 17-character
   // minimum keeps the [10..^7] slice valid. The fences are dropped from both the original and its
   // translation block.
@@ -315,12 +315,12 @@ static partial class ChatText
    translation.Value.Contains(">****************<color=#FFE29A>"))
   {
    original = original[10..^7];
-   literations = literations.Replace(
+   translationBlocks = translationBlocks.Replace(
     ">****************<color=#FFE29A>", "><color=#FFE29A>"
    ).Replace("</color>*******</link>", "</color></link>");
   }
-  var scaled = original + literations;
-  if (width <= 0 || measure(scaled) <= width) return scaled;
+  var row = original + translationBlocks;
+  if (width <= 0 || measure(row) <= width) return row;
   // The 80–99 range matches the percentages LocalSize accepts, so a row scaled here is recognized
   // later and returned unchanged instead of being wrapped again. The search keeps the largest
   // percent that fits. For example, it tries 90; if that fits, low becomes 90 and it tries 95; if
@@ -331,9 +331,9 @@ static partial class ChatText
    // Rounding the midpoint up is required because low = percent would otherwise repeat forever
    // once high = low + 1.
    int percent = (low + high + 1) / 2;
-   if (measure(SizeRow(scaled, percent)) <= width) low = percent; else high = percent - 1;
+   if (measure(SizeRow(row, percent)) <= width) low = percent; else high = percent - 1;
   }
-  return SizeRow(scaled, low);
+  return SizeRow(row, low);
  }
 
  static string SizeRow(string text, int percent) => $"<size={percent}%>{text}</size>";
@@ -361,8 +361,8 @@ static partial class ChatText
     split < body.Length && body[split] == '=') name = "gradient";
    else if (string.Equals(body, "/g", StringComparison.OrdinalIgnoreCase))
     name = "/gradient";
-   if (StarredTags.Contains(name)) continue;
-   if (name.StartsWith("/", StringComparison.Ordinal) && StarredTags.Contains(name[1..]))
+   if (NeverClosedTags.Contains(name)) continue;
+   if (name.StartsWith("/", StringComparison.Ordinal) && NeverClosedTags.Contains(name[1..]))
     continue;
    bool closing = name.StartsWith("/", StringComparison.Ordinal);
    var value = (closing ? name[1..] : name).TrimEnd('/');

@@ -123,15 +123,13 @@ namespace Strafchat
                 // After Dispose every call yields null without touching the server.
                 if (disposed) return Task.FromResult<string>(null);
 
-                string hit;
-                if (cache.TryGetValue(key, out hit)) return Task.FromResult(hit);
+                if (cache.TryGetValue(key, out var hit)) return Task.FromResult(hit);
 
                 // The same line on screen twice (repaints, re-received messages) shares one request
                 // instead of queueing a second copy behind the first.
-                Task<string> pending;
                 // The shared task is returned as is. Every caller gets the same result, null
                 // included.
-                if (running.TryGetValue(key, out pending)) return pending;
+                if (running.TryGetValue(key, out var pending)) return pending;
 
                 // At most 12 distinct requests are pending. Past that, or during the pause, the
                 // line gets null and is not cached, so the same line can be tried again later.
@@ -166,13 +164,13 @@ namespace Strafchat
 
                 // Only the spelled-out text is masked and sent. The key, Usable and Remember see
                 // the original text.
-                var spoken = target != "en" && (source == null || source == "en")
+                var spelledOut = target != "en" && (source == null || source == "en")
                     ? ChatText.SpellOut(text) : text;
                 var names = new List<string>();
-                var masked = ChatText.ProtectTerms(spoken, names, target);
+                var masked = ChatText.ProtectTerms(spelledOut, names, target);
                 var url = endpoint();
                 if (url == null) return null;
-                var vocabulary = ChatText.Context(spoken);
+                var vocabulary = ChatText.Context(spelledOut);
                 var result = await TranslateWithRetries(url, masked, source, target, vocabulary,
                     sourceHint, reference, token).ConfigureAwait(false);
                 // A success also ends any running watcher at its next check.
@@ -427,19 +425,19 @@ namespace Strafchat
                 + "Translate foreign words in mixed messages. ";
             if (choice != null && choice.TranslationInstruction)
             {
-                var context_ = reference == null ? "" : "Earlier chat (quoted): " + reference + "\n";
+                var background = reference == null ? "" : "Earlier chat (quoted): " + reference + "\n";
                 if (sourceHint != null && source == null)
-                    context_ += "Possible source: " + LanguageName(sourceHint) + ". Trust the message first.\n";
+                    background += "Possible source: " + LanguageName(sourceHint) + ". Trust the message first.\n";
                 if (!string.IsNullOrEmpty(context))
-                    context_ += context + "\n";
+                    background += context + "\n";
                 var instruction = "Translate the following text into " + LanguageName(target)
                     + ". Keep the tone, names, emoji and ZXQ-number-QXZ tokens. "
                     + (source == null ? protect : "");
                 // Without context the instruction and text form one line. With context they use
                 // the bracketed sections.
-                return new JArray(new JObject { ["role"] = "user", ["content"] = context_.Length == 0
+                return new JArray(new JObject { ["role"] = "user", ["content"] = background.Length == 0
                     ? instruction + "Output only the translation:\n" + text
-                    : "[Background Information]\n" + context_ + "\n" + instruction +
+                    : "[Background Information]\n" + background + "\n" + instruction +
                         "Take the background information into consideration, but output only the " +
                         "translation of the source text.\n\n[Source Text]\n" + text });
             }
