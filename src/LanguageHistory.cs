@@ -50,14 +50,14 @@ namespace Strafchat
                     group.Key,
                     group.Where(clue => clue.points > Heard).Sum(clue => clue.points)
                         + Math.Min(MostHeard, group.Count(clue => clue.points == Heard))))
-                .OrderByDescending(language => language.Item2).ToList();
+                .OrderByDescending(vote => vote.Item2).ToList();
             if (votes.Count == 0) return null;
-            int rivalPoints = votes.Count > 1 ? votes[1].Item2 : 0;
+            int rivalPoints = votes.Count > 1 ? votes[1].points : 0;
             // The leader needs at least Certain points and at least twice the runner-up: 4 against
             // 2 passes, 5 against 3 gives null. Heard clues alone never reach Certain, and a tie
             // always gives null.
-            return votes[0].Item2 >= Certain && votes[0].Item2 >= Vote * rivalPoints
-                ? votes[0].Item1 : null;
+            return votes[0].points >= Certain && votes[0].points >= Vote * rivalPoints
+                ? votes[0].language : null;
         }
 
         internal void Clear() { players.Clear(); }

@@ -152,11 +152,11 @@ public sealed class Plugin : BaseUnityPlugin
         float wall = Time.realtimeSinceStartup;
         string plain = ChatText.Plain(content);
         string reading = Reading;
-        bool chance = mine && finishedTags.Count == 0 && SteamLobby.Instance != null &&
+        bool soloPractice = mine && finishedTags.Count == 0 && SteamLobby.Instance != null &&
                       SteamLobby.Instance.isInExplorationMap && SteamMatchmaking.GetNumLobbyMembers((CSteamID)lobby) == 1;
 
         // At most 32 rows wait for translation. Later rows stay untranslated.
-        bool translateIncoming = incoming.Value && rows.Count < 32 && ChatText.NeedsIncomingTranslation(finishedTags, reading, mine, chance);
+        bool translateIncoming = incoming.Value && rows.Count < 32 && ChatText.NeedsIncomingTranslation(finishedTags, reading, mine, soloPractice);
         bool observe = mainLobby && !mine;
         ChatText.Evidence evidence = translateIncoming || observe ? ChatText.Analyze(plain, reading) : default;
 
@@ -799,11 +799,11 @@ public sealed class Plugin : BaseUnityPlugin
             languageCodes = Languages.ForModel(chosen.LanguageSet);
             names = PickerNames();
         }
-        foreach (ConfigEntry<string> pending in new[] { myLanguage, target })
+        foreach (ConfigEntry<string> entry in new[] { myLanguage, target })
         {
-            if (changedModel) ((PickerValues<string>)pending.Description.AcceptableValues).Choices = names;
-            string next = Languages.Selection(pending.Value, languageCodes);
-            if (pending.Value != next) SetQuietly(pending, next);
+            if (changedModel) ((PickerValues<string>)entry.Description.AcceptableValues).Choices = names;
+            string next = Languages.Selection(entry.Value, languageCodes);
+            if (entry.Value != next) SetQuietly(entry, next);
         }
         if (!changedModel) return;
         pickerModel = chosen;
