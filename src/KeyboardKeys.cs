@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text.RegularExpressions;
 
 namespace Strafchat
@@ -20,8 +21,8 @@ namespace Strafchat
         /// </summary>
         private static readonly Regex Keys = new Regex(
             @"(?<![a-z0-9_])(?:"
-            + string.Join("|", System.Linq.Enumerable.Select(System.Linq.Enumerable.OrderByDescending(Names, x => x.Length), Regex.Escape))
-            + @"|F(?:2[0-4]|1\d|[1-9])|WASD|ZQSD|[A-Z0-9])(?:\s*\+\s*(?:" + string.Join("|", System.Linq.Enumerable.Select(System.Linq.Enumerable.OrderByDescending(Names, x => x.Length), Regex.Escape)) + @"|F(?:2[0-4]|1\d|[1-9])|WASD|ZQSD|[A-Z0-9]))*(?![a-z0-9_])",
+            + string.Join("|", Names.OrderByDescending(x => x.Length).Select(Regex.Escape))
+            + @"|F(?:2[0-4]|1\d|[1-9])|WASD|ZQSD|[A-Z0-9])(?:\s*\+\s*(?:" + string.Join("|", Names.OrderByDescending(x => x.Length).Select(Regex.Escape)) + @"|F(?:2[0-4]|1\d|[1-9])|WASD|ZQSD|[A-Z0-9]))*(?![a-z0-9_])",
             RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
 
         private static readonly Regex Cue = new Regex(

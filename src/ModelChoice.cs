@@ -14,7 +14,7 @@ internal sealed class ModelChoice
 	/// language set so both Gemma models share one, and the entry without a projector has no voice
 	/// support.
 	/// </summary>
-	internal static readonly ModelChoice[] Available = new ModelChoice[3]
+	internal static readonly ModelChoice[] Available = new ModelChoice[]
 	{
 		new ModelChoice("gemma", "Gemma 4 E2B", "Balanced", "gemma-4-E2B-it-Q4_K_M.gguf", "https://huggingface.co/unsloth/gemma-4-E2B-it-GGUF/resolve/0314792d7f1f7e229411f620751375812bb9faf2/", "740185b21d22ceb83a11c3aa62ad5842ef32c70f6096d756bbee85a1e4ec34b8", 3106738272L, disableThinking: true, translationInstruction: false, "gemma-4-E2B-it-mmproj-F16.gguf", "mmproj-F16.gguf", "140be8d7849741f88c50757d529b84373ee8e27052cc2236855b537f4a8215fa", 985654080L, null),
 		new ModelChoice("gemma-e4b", "Gemma 4 E4B", "Best quality, slow", "gemma-4-E4B-it-Q4_K_M.gguf", "https://huggingface.co/unsloth/gemma-4-E4B-it-GGUF/resolve/bfc15c382204943c3a8fff0c750b94ae2364d7a3/", "85a896a047553e842f25297ee5b031d64ff30147d9c4af17b1e4b394cd1fab87", 4977171584L, disableThinking: true, translationInstruction: false, "gemma-4-E4B-it-mmproj-F16.gguf", "mmproj-F16.gguf", "ddf46c21d7078e95338cfc22306b19b276a29a5ad089023449dd54d4b6170a51", 990372672L, "gemma"),
@@ -74,7 +74,7 @@ internal sealed class ModelChoice
 		Name = name;
 		Hint = hint;
 		FileName = fileName;
-		Url = ((baseUrl == null) ? null : (baseUrl + fileName));
+		Url = baseUrl == null ? null : baseUrl + fileName;
 		Hash = hash;
 		Bytes = bytes;
 		DisableThinking = disableThinking;
@@ -88,6 +88,6 @@ internal sealed class ModelChoice
 	/// </summary>
 	internal static ModelChoice Find(string saved)
 	{
-		return Available.FirstOrDefault((ModelChoice m) => saved != null && (saved.Trim().StartsWith(m.Name, StringComparison.OrdinalIgnoreCase) || string.Equals(saved.Trim(), m.Id, StringComparison.OrdinalIgnoreCase))) ?? Available[0];
+		return Available.FirstOrDefault(m => saved != null && (saved.Trim().StartsWith(m.Name, StringComparison.OrdinalIgnoreCase) || string.Equals(saved.Trim(), m.Id, StringComparison.OrdinalIgnoreCase))) ?? Available[0];
 	}
 }

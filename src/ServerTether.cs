@@ -23,7 +23,7 @@ internal static class ServerTether
 		{
 			// The format is "<server pid> <game pid>", which Sweep parses. A write failure only
 			// warns, because the tether below works without the file.
-			File.WriteAllText(Path.Combine(cache, PidFile), server.Id.ToString() + " " + id);
+			File.WriteAllText(Path.Combine(cache, PidFile), server.Id + " " + id);
 		}
 		catch (IOException ex)
 		{
@@ -76,7 +76,7 @@ internal static class ServerTether
 		string[] parts;
 		try
 		{
-			parts = ((!File.Exists(path)) ? null : File.ReadAllText(path).Split(' '));
+			parts = !File.Exists(path) ? null : File.ReadAllText(path).Split(' ');
 		}
 		catch (IOException)
 		{

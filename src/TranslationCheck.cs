@@ -12,7 +12,7 @@ internal static partial class TranslationCheck
 	/// Marks that appear when the model glosses a term instead of translating it; each counts only
 	/// if the source lacks it.
 	/// </summary>
-	private static readonly string[] NoteMarks = new string[6] { "=", ":", "：", "—", "–", " - " };
+	private static readonly string[] NoteMarks = new string[] { "=", ":", "：", "—", "–", " - " };
 
 	/// <summary>
 	/// Inner apostrophes keep contractions such as "don't" as one token.
@@ -27,7 +27,7 @@ internal static partial class TranslationCheck
 	/// <summary>
 	/// Prompt fragments; seeing one in the output that the source lacks means the prompt leaked.
 	/// </summary>
-	private static readonly string[] PromptMarkers = new string[23]
+	private static readonly string[] PromptMarkers = new string[]
 	{
 		"〖", "〗", "<think", "</think", "<|", "ZXQ", "QXZ", "STRAFTAT", "Return only the translated", "Treat the message as text",
 		"Earlier chat (quoted):", "Output only the translation", "Detect the language of each span", "Do not correct spelling", "Return only the message", "Translate foreign words in mixed messages", "goofy arena shooter", "types in game chat", "[Background Information]", "[Source Text]",
@@ -116,14 +116,14 @@ internal static partial class TranslationCheck
 		if (i >= 0 && i < text.Length && char.IsLetterOrDigit(text[i]))
 		{
 			Script script = Scripts.Of(text[i]);
-			return (script == Script.Kana) | (script == Script.Han);
+			return script == Script.Kana || script == Script.Han;
 		}
 		return true;
 	}
 
 	internal static bool ExplainsTerm(string source, string translation)
 	{
-		return NoteMarks.Any((string mark) => translation.Contains(mark) && !source.Contains(mark));
+		return NoteMarks.Any(mark => translation.Contains(mark) && !source.Contains(mark));
 	}
 
 	internal static bool IsEcho(string source, string translation)
@@ -151,7 +151,7 @@ internal static partial class TranslationCheck
 			{
 				string before = Word(originalWords[i]);
 				string after = Word(translatedWords[i]);
-				if (!(before == after) && !(Stretch.Replace(before, "$1") == Stretch.Replace(after, "$1")))
+				if (before != after && Stretch.Replace(before, "$1") != Stretch.Replace(after, "$1"))
 				{
 					bool extended = translatedWords[i].Length > after.Length && after.StartsWith(before, StringComparison.Ordinal);
 					bool longEnough = Math.Min(before.Length, after.Length) >= 5 && (originalWords.Count > 1 || before.Length == after.Length || ChatText.KnownPhrase(after, target));
@@ -182,10 +182,10 @@ internal static partial class TranslationCheck
 		HashSet<string> translated = translatedWords.Select(Word).ToHashSet();
 		// This needs some source word missing, at least two shared function words, only function
 		// words missing, and at most one new word.
-		return source.Any((string w) => !translated.Contains(w)) && (from w in source
+		return source.Any(w => !translated.Contains(w)) && (from w in source
 			where translated.Contains(w)
 			where ChatText.FunctionWord(w, target)
-			select w).Count() >= 2 && source.Where((string w) => !translated.Contains(w)).All((string w) => ChatText.FunctionWord(w, target)) && translated.Except(source).Take(2).Count() <= 1;
+			select w).Count() >= 2 && source.Where(w => !translated.Contains(w)).All(w => ChatText.FunctionWord(w, target)) && translated.Except(source).Take(2).Count() <= 1;
 	}
 
 	private static string Word(Match token)
@@ -209,7 +209,7 @@ internal static partial class TranslationCheck
 		{
 			return false;
 		}
-		return !PromptMarkers.Any((string marker) => translation.Contains(marker, StringComparison.OrdinalIgnoreCase) && !source.Contains(marker, StringComparison.OrdinalIgnoreCase));
+		return !PromptMarkers.Any(marker => translation.Contains(marker, StringComparison.OrdinalIgnoreCase) && !source.Contains(marker, StringComparison.OrdinalIgnoreCase));
 	}
 
 	internal static bool Untranslated(string text, string translation, string source = null, string target = null)
@@ -232,7 +232,7 @@ internal static partial class TranslationCheck
 		}
 		// At least half of 3+ output words coming from the source counts as untranslated, e.g. 2
 		// of 4.
-		return words.Count((string word) => sourceWords.Contains(word)) * 2 >= words.Count;
+		return words.Count(word => sourceWords.Contains(word)) * 2 >= words.Count;
 	}
 
 	internal static bool WrongScript(string translation, string target)
@@ -263,18 +263,18 @@ internal static partial class TranslationCheck
 		{
 			return false;
 		}
-		int count = words.Count((string word) => ChatText.FunctionWord(word, reader));
+		int count = words.Count(word => ChatText.FunctionWord(word, reader));
 		// Needs at least 3 of the reader's function words making up a quarter of the words, e.g. 3
 		// of 12. None from other may appear.
 		if (count >= 3 && count * 4 >= words.Count)
 		{
-			return other == null || !words.Any((string word) => ChatText.FunctionWord(word, other));
+			return other == null || !words.Any(word => ChatText.FunctionWord(word, other));
 		}
 		return false;
 	}
 
 	private static List<string> WordsOf(string text)
 	{
-		return Words.Matches(text.ToLowerInvariant()).Select((Match match) => match.Value).ToList();
+		return Words.Matches(text.ToLowerInvariant()).Select(match => match.Value).ToList();
 	}
 }
